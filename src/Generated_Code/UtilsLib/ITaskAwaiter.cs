@@ -1,0 +1,7 @@
+namespace IXVEVO.UtilsLib
+{
+    public interface ITaskAwaiter
+    {
+        void Await();
+    }
+}
