@@ -36,6 +36,8 @@ namespace VoiceToTextLib
             this.pid = pid;
         }
 
+        public string ServerUrl { get; set; } = "wss://xwcloudapi.weixin.qq.com";
+
         public event Action StateChanged;
         StateEnum state = StateEnum.Stoped;
         public StateEnum State
@@ -87,7 +89,7 @@ namespace VoiceToTextLib
                 wscEx = new WebSocketClientEx();
                 wscEx.MessageReceived += WebSocketClientEx_MessageReceived;
                 wscEx.Disconnected += WebSocketClientEx_Disconnected;
-                await wscEx.Init("wss://xwcloudapi.weixin.qq.com");
+                await wscEx.Init(ServerUrl);
                 await GetToken();
                 State = StateEnum.Working;
 
