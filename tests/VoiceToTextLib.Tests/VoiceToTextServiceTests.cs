@@ -116,5 +116,40 @@ namespace VoiceToTextLib.Tests
             service.StopSession(chinese);
             Assert.Equal(englishCount, englishLines.Count);
         }
+
+        [Fact]
+        public async Task RefusedSignInRaisesErrorOccured()
+        {
+            VoiceToTextService service = NewService(license: "");
+            VoiceToTextSessionConnector session = await service.StartNewSession(true, false);
+            ConcurrentQueue<string> lines = Record(session);
+            var errors = new ConcurrentQueue<string>();
+            session.ErrorOccured += errors.Enqueue;
+
+            await Send(service, session, Tone(0.5));
+            service.StopSession(session);
+
+            Assert.Contains(errors, error => error.Contains("100010001"));
+            Assert.Empty(lines);
+        }
+
+        [Fact]
+        public async Task SessionGoesOnAfterReconnecting()
+        {
+            VoiceToTextService service = NewService();
+            var states = new ConcurrentQueue<VoiceToTextService.StateEnum>();
+            service.StateChanged += () => states.Enqueue(service.State);
+            VoiceToTextSessionConnector session = await service.StartNewSession(true, false);
+            ConcurrentQueue<string> lines = Record(session);
+
+            server.Stop();
+            await Until(() => states.Contains(VoiceToTextService.StateEnum.Reconnecting));
+            server = new XwCloudApiServer(prefix);
+            server.Start();
+            await Until(() => states.Last() == VoiceToTextService.StateEnum.Working);
+            await Send(service, session, Tone(0.5));
+            await Until(() => lines.Contains("recognized: zh segment 1: 0.50 s | "));
+            service.StopSession(session);
+        }
     }
 }

@@ -235,10 +235,6 @@ namespace VoiceToTextLib
                             return;
                         }
                         int code = (int)jsonInfo.GetNamedNumber("code", -1);
-                        if (code != 0)
-                        {
-                            return;
-                        }
                         string sessionID = jsonInfo.GetNamedString("session_id", "");
                         VoiceToTextSessionConnector connector = null;
                         bool isFinal = jsonInfo.GetNamedBoolean("is_final", false);
@@ -253,6 +249,11 @@ namespace VoiceToTextLib
                             {
                                 connector = SessionDictionary[sessionID];
                             }
+                        }
+                        if (code != 0)
+                        {
+                            connector.NotifyErrorOccured($"code {code}: {jsonInfo.GetNamedString("msg", "")}");
+                            return;
                         }
                         JsonArray ja = jsonInfo.GetNamedArray("data", new JsonArray());
                         string originContent = "", translateContent = "";
