@@ -78,12 +78,6 @@ namespace XwCloudApi
 
         async Task Serve(HttpListenerContext context)
         {
-            if (!context.Request.IsWebSocketRequest)
-            {
-                context.Response.StatusCode = 400;
-                context.Response.Close();
-                return;
-            }
             WebSocket socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
             sockets[socket] = true;
             var sessions = new Dictionary<string, Session>();
