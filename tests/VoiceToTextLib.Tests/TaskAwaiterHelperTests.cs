@@ -7,9 +7,8 @@ namespace VoiceToTextLib.Tests
 {
     public class TaskAwaiterHelperTests
     {
-        // VoiceToTextService.SendPcmTask waits under a lock for a send that fails while wscEx is null
         [Fact]
-        public void AwaitWaitsForTheFunctionToEndAndDoesNotThrowWhenItFails()
+        public void AwaitWaitsForTheFunctionToEndAndThrowsWhatItThrew()
         {
             bool ended = false;
             ITaskAwaiter awaiter = TaskAwaiterHelper.GetTaskAwaiter(async () =>
@@ -18,7 +17,7 @@ namespace VoiceToTextLib.Tests
                 ended = true;
                 throw new NullReferenceException();
             });
-            awaiter.Await();
+            Assert.Throws<NullReferenceException>(awaiter.Await);
             ((IDisposable)awaiter).Dispose();
             Assert.True(ended);
         }

@@ -151,5 +151,28 @@ namespace VoiceToTextLib.Tests
             await Until(() => lines.Contains("recognized: zh segment 1: 0.50 s | "));
             service.StopSession(session);
         }
+
+        [Fact]
+        public async Task StalledSendDoesNotHoldUpSendPcm()
+        {
+            // a server that takes the connection and never reads from it, so a large send stalls
+            server.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(prefix);
+            listener.Start();
+            Task<HttpListenerContext> context = listener.GetContextAsync();
+            VoiceToTextService service = NewService();
+            Task<VoiceToTextSessionConnector> started = service.StartNewSession(true, false);
+            var accepted = await (await context).AcceptWebSocketAsync(null);
+            VoiceToTextSessionConnector session = await started;
+
+            service.SendPcm(session, new byte[16 * 1024 * 1024]);
+            await Task.Delay(1000);
+            Task sendPcm = Task.Run(() => service.SendPcm(session, new byte[3200]));
+            Assert.Same(sendPcm, await Task.WhenAny(sendPcm, Task.Delay(5000)));
+            service.StopSession(session);
+            accepted.WebSocket.Dispose();
+            listener.Close();
+        }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Threading;
 using System.Threading.Tasks;
 
 namespace IXVEVO.UtilsLib
@@ -13,21 +12,21 @@ namespace IXVEVO.UtilsLib
 
         class TaskAwaiter : ITaskAwaiter, IDisposable
         {
-            readonly ManualResetEventSlim ended = new ManualResetEventSlim(false);
+            readonly Task task;
 
             internal TaskAwaiter(Func<Task> function)
             {
-                Task.Run(function).ContinueWith(task => ended.Set());
+                task = Task.Run(function);
             }
 
             public void Await()
             {
-                ended.Wait();
+                task.GetAwaiter().GetResult();
             }
 
             public void Dispose()
             {
-                ended.Dispose();
+                task.Dispose();
             }
         }
     }

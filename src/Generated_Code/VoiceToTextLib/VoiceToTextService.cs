@@ -343,6 +343,7 @@ namespace VoiceToTextLib
         {
             while (true)
             {
+                var requests = new List<(JsonObject jo, string reqId, long seq)>();
                 lock (dictionaryLocker)
                 {
                     if (SessionDictionary.Count == 0)
@@ -379,16 +380,20 @@ namespace VoiceToTextLib
                             item.Value.Data.Clear();
 
                             jo.Add("content", JsonValue.CreateStringValue(content));
-                            Diagnostics.Debug.WriteLine($"VoiceToTextService Send begin.seq={seq} reqid={reqId}");
-                            IXVEVO.UtilsLib.ITaskAwaiter awaiter = IXVEVO.UtilsLib.TaskAwaiterHelper.GetTaskAwaiter(async () =>
-                            {
-                                await wscEx?.SendAsync(Encoding.Default.GetBytes(jo.ToString()).ToList(), WebSocketMessageType.Text);
-                            });
-                            awaiter.Await();
-                            ((IDisposable)awaiter).Dispose();
-                            Diagnostics.Debug.WriteLine($"VoiceToTextService Send end.seq={seq} reqid={reqId}");
+                            requests.Add((jo, reqId, seq));
                         }
                     }
+                }
+                foreach (var request in requests)
+                {
+                    Diagnostics.Debug.WriteLine($"VoiceToTextService Send begin.seq={request.seq} reqid={request.reqId}");
+                    IXVEVO.UtilsLib.ITaskAwaiter awaiter = IXVEVO.UtilsLib.TaskAwaiterHelper.GetTaskAwaiter(async () =>
+                    {
+                        await (wscEx?.SendAsync(Encoding.Default.GetBytes(request.jo.ToString()).ToList(), WebSocketMessageType.Text) ?? Task.CompletedTask);
+                    });
+                    awaiter.Await();
+                    ((IDisposable)awaiter).Dispose();
+                    Diagnostics.Debug.WriteLine($"VoiceToTextService Send end.seq={request.seq} reqid={request.reqId}");
                 }
                 await Task.Delay(100);
             }
